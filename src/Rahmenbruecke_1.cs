@@ -48,7 +48,7 @@ namespace Subassembly
                 }
                 else
                 {
-                    return; // the proxy dll already exists and the templateToUse is gone. we bail. 
+                    requiresRegen = false; // the proxy dll already exists and the templateToUse is gone: reuse the dll.
                 }
             }
             else requiresRegen = true;
@@ -96,9 +96,9 @@ namespace Subassembly
                 // fields are static.
                 _subassemblyProxy = Activator.CreateInstance(subassemblyType);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                
+                throw new System.ApplicationException("Failed to load the proxy from " + dllFile + "!", e);
             }
         }
 
@@ -117,7 +117,8 @@ namespace Subassembly
                 {
                     // A compile error throws out of the static constructor, so the type cannot be
                     // used for the rest of the process.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors);
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine
+                        + string.Join(Environment.NewLine, System.Linq.Enumerable.Cast<object>(results.Errors)));
                 }
             }
         }

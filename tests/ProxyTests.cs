@@ -68,12 +68,17 @@ public class ProxyTests : IDisposable
         Assert.Equal(compiled, File.GetLastWriteTimeUtc(proxy));
 
         EditTemplate(File.ReadAllText(template).Replace("(method + \"", "(\"edited \" + method + \""));
-        Assert.Equal((0, Printed.Replace("Get", "edited Get").Replace("Draw", "edited Draw"), ""), Run());
+        string edited = Printed.Replace("Get", "edited Get").Replace("Draw", "edited Draw");
+        Assert.Equal((0, edited, ""), Run());
         Assert.NotEqual(compiled, File.GetLastWriteTimeUtc(proxy));
+
+        // With the template gone, the proxy already compiled still serves.
+        File.Delete(template);
+        Assert.Equal((0, edited, ""), Run());
     }
 
     [Fact]
-    public void TemplateThatDoesNotCompileFailsTheLoadAndLeavesNoProxyUntilMended()
+    public void TemplateThatDoesNotCompileOrLacksTheProxyClassFailsTheLoad()
     {
         Run();
         string good = File.ReadAllText(template);
@@ -87,5 +92,11 @@ public class ProxyTests : IDisposable
         File.WriteAllText(template, good);
         Assert.Equal((0, Printed, ""), Run());
         Assert.True(File.Exists(proxy));
+
+        EditTemplate(good.Replace("CivilRuntime", "Other"));
+        (exitCode, output, errors) = Run();
+        Assert.NotEqual(0, exitCode);
+        Assert.Equal("", output);
+        Assert.Contains("TypeLoadException", errors);
     }
 }

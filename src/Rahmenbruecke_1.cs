@@ -30,8 +30,8 @@ namespace Subassembly
             string dllFile = System.IO.Path.Combine(executingDir, "763171cc51c545379a1a4efb13203bf2_Proxy.dll");
 
             // Get the path of the template, which lies in the directory of the running executable.
-            string templateToUseDlllDir = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-            string templateToUse = System.IO.Path.Combine(templateToUseDlllDir, "ProxyDllTemplate.tpl");
+            string templateToUseDir = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            string templateToUse = System.IO.Path.Combine(templateToUseDir, "ProxyDllTemplate.tpl");
 
             bool requiresRegen = false;
 

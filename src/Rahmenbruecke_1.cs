@@ -64,10 +64,7 @@ namespace Subassembly
                 allCodes = allCodes.Replace("%XamlFileName_Proxy%", "763171cc51c545379a1a4efb13203bf2");
                 allCodes = allCodes.Replace("%Version_Proxy%", "11.0.659.0");
 
-                string winformDll = "System.Windows.Forms.dll";
-                string csharpDll = "Microsoft.CSharp.dll";
-                string systemDll = "System.dll";
-                string[] referencedAssemblies = { winformDll, csharpDll, systemDll };
+                string[] referencedAssemblies = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
 
                 // The old dll is removed before compiling, so a failed compile leaves no dll at
